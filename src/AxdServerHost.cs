@@ -41,7 +41,7 @@ internal static partial class AxdServerHost
     /// <summary>다시 띄우지 못하면 — 제목과 본문을 넘긴다.</summary>
     public static event Action<string, string>? Failed;
 
-    public static (string, string)? Start()
+    public static (string Title, string Text)? Start()
     {
         if (!File.Exists(Path.Combine(Root, "server", "index.js")))
             return ("AXD 서버 파일이 없습니다", "AXD\\server\\index.js 가 실행 파일 곁에 있어야 합니다.\n" + Root);
@@ -153,7 +153,7 @@ internal static partial class AxdServerHost
         }
     }
 
-    private static (string, string)? StartServer(string node)
+    private static (string Title, string Text)? StartServer(string node)
     {
         try
         {
@@ -319,7 +319,7 @@ internal static partial class AxdServerHost
         Restarted?.Invoke();
     }
 
-    public static (string, string)? Restart()
+    public static (string Title, string Text)? Restart()
     {
         // A manual restart clears the crash count and the stop flag so the watcher will revive the
         // new process.
