@@ -12,7 +12,7 @@ namespace EVRARO;
 public static class SettingsFolder
 {
     public static string Default { get; } =
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AX");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "AX");
 }
 
 /// <summary>이 프로그램이 놓인 묶음(설치본 또는 개발본).</summary>
