@@ -202,14 +202,18 @@ internal static partial class AxdServerHost
         if (_process is null) return ("서버를 띄우지 못했습니다", node + "\n\n전체 기록: " + ErrLog);
         // The server is tied to the job before Watch, so a crash of this app also ends the child.
         ChildProcessJob.Add(_process);
-        Watch(_process);
 
         // Returns as soon as the port answers; an early exit is reported with its exit code and
-        // the log tail rather than waiting out ServerWait.
+        // the log tail rather than waiting out ServerWait. Only a server that answered is watched,
+        // so that early exit is not also revived behind the caller.
         var deadline = DateTime.UtcNow + ServerWait;
         while (DateTime.UtcNow < deadline)
         {
-            if (PortOpen()) return null;
+            if (PortOpen())
+            {
+                Watch(_process);
+                return null;
+            }
             if (_process is { HasExited: true })
                 return ($"서버가 시작하자마자 꺼졌습니다(종료 코드 {_process.ExitCode})",
                     Tail(ErrLog) + "\n\n전체 기록: " + ErrLog);

@@ -12,7 +12,7 @@ public partial class AxdWindow
     {
         // A missing or non-integer id becomes 0, which is also the id used for the unsolicited
         // push after hotkeys reload.
-        var id = root.TryGetProperty("id", out var rid) && rid.TryGetInt32(out var n) ? n : 0;
+        var id = root.TryGetProperty("id", out var rid) && rid.ValueKind == JsonValueKind.Number && rid.TryGetInt32(out var n) ? n : 0;
         if (cmd != "shortcut-set")
         {
             PostShortcuts(id, true, "");

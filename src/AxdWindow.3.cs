@@ -11,7 +11,7 @@ public partial class AxdWindow
     {
         // The id is echoed back in ask-result so the page can match the answer to its request; a
         // missing id becomes 0.
-        var id = root.TryGetProperty("id", out var challenge) && challenge.TryGetInt32(out var number) ? number : 0;
+        var id = root.TryGetProperty("id", out var challenge) && challenge.ValueKind == JsonValueKind.Number && challenge.TryGetInt32(out var number) ? number : 0;
         string S(string name) => root.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
         var title = S("title");
         var text = S("text");

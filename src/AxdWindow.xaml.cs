@@ -132,6 +132,7 @@ public partial class AxdWindow : Window
             // A missing, non-numeric or non-finite rect value reads as 0 rather than throwing.
             return root.TryGetProperty("rect", out var r)
                 && r.TryGetProperty(name, out var e)
+                && e.ValueKind == JsonValueKind.Number
                 && e.TryGetDouble(out var d)
                 && double.IsFinite(d)
                     ? d
@@ -187,6 +188,8 @@ public partial class AxdWindow : Window
         }
 
         ServerStarted = true;
+        if (_closed)
+            return;
         // Server events are subscribed only after a successful start and removed on Closed so the
         // static events do not keep this window alive.
         AxdServerHost.Restarted += OnServerRestarted;

@@ -166,11 +166,24 @@ public sealed class AxdServerHostTests : IDisposable
                 File.SetUnixFileMode(program, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         });
 
-        var failure = AxdServerHost.Start();
+        var failed = 0;
+        Action<string, string> onFailed = (_, _) => Interlocked.Increment(ref failed);
+        AxdServerHost.Failed += onFailed;
+        try
+        {
+            // Restart, as the window's button does, so the watcher is live during the start.
+            var failure = AxdServerHost.Restart();
 
-        Assert.NotNull(failure);
-        Assert.Equal("서버가 시작하자마자 꺼졌습니다(종료 코드 7)", failure.Value.Title);
-        Assert.StartsWith("listen EADDRINUSE 127.0.0.1:5179\n", failure.Value.Text);
+            Assert.NotNull(failure);
+            Assert.Equal("서버가 시작하자마자 꺼졌습니다(종료 코드 7)", failure.Value.Title);
+            Assert.StartsWith("listen EADDRINUSE 127.0.0.1:5179\n", failure.Value.Text);
+            // The failed start is told once, by Start alone: nothing revives it behind the caller.
+            Assert.False(Until(() => failed > 0, 2));
+        }
+        finally
+        {
+            AxdServerHost.Failed -= onFailed;
+        }
     }
 
     [Fact]
