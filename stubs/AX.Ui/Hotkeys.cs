@@ -84,7 +84,7 @@ public sealed class HotkeyRelay(string tool, Func<IReadOnlyDictionary<string, st
 
     IntPtr OnMessage(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
     {
-        if (msg == 0x0312 && wParam.ToInt32() is var id and > 0 and <= 2) // WM_HOTKEY
+        if (msg == 0x0312 && wParam.ToInt32() is var id and > 0 && id <= Global.Length) // WM_HOTKEY
         {
             handled = true;
             onHotkey(Global[id - 1]);

@@ -16,7 +16,6 @@ fs.mkdirSync(path.dirname(serverLog), { recursive: true });
 
 let closing = false;
 let holds = 0;
-let queue = []; // the stand-in takes no downloads, so this stays empty; drain stops it all the same
 
 function fail(text) {
   // AxdServerHost shows the end of PD_ERR_LOG when the server ends at once.
@@ -42,10 +41,8 @@ const server = http.createServer((req, res) => {
   }
   if (call === 'POST /api/quit' || call === 'POST /api/drain') {
     if (req.headers['x-pd-token'] !== token) return send(403, { error: 'token' });
-    if (call === 'POST /api/drain') {
-      queue = [];
-      return send(200, { ok: true });
-    }
+    // The stand-in takes no downloads, so there is nothing to drain.
+    if (call === 'POST /api/drain') return send(200, { ok: true });
     closing = true;
     res.on('finish', () => process.exit(0));
     return send(200, { ok: true });
