@@ -317,7 +317,7 @@ internal static partial class AxdServerHost
         }
         if (StartServer(_node) is { } failure)
         {
-            Failed?.Invoke(failure.Item1, failure.Item2);
+            Failed?.Invoke(failure.Title, failure.Text);
             return;
         }
         Restarted?.Invoke();

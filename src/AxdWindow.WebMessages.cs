@@ -11,18 +11,18 @@ public partial class AxdWindow
     {
         // The id is echoed back in ask-result so the page can match the answer to its request; a
         // missing id becomes 0.
-        var id = root.TryGetProperty("id", out var challenge) && challenge.ValueKind == JsonValueKind.Number && challenge.TryGetInt32(out var number) ? number : 0;
-        string S(string name) => root.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
-        var title = S("title");
-        var text = S("text");
-        var primary = S("primary");
-        var secondary = S("secondary");
+        var id = root.TryGetProperty("id", out var rid) && rid.ValueKind == JsonValueKind.Number && rid.TryGetInt32(out var number) ? number : 0;
+        string Read(string name) => root.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
+        var title = Read("title");
+        var text = Read("text");
+        var primary = Read("primary");
+        var secondary = Read("secondary");
         var danger = root.TryGetProperty("danger", out var d) && d.ValueKind == JsonValueKind.True;
         Dispatcher.BeginInvoke(() =>
         {
             string answer;
             // A choose request without a second label falls back to a plain confirm.
-            if (S("kind") == "choose" && secondary.Length > 0)
+            if (Read("kind") == "choose" && secondary.Length > 0)
             {
                 answer = AxMessage.Choose(this, title, text.Length > 0 ? text : null,
                     primary.Length > 0 ? primary : "확인", secondary) switch
